@@ -258,7 +258,8 @@ internal sealed class MainForm : Form
         if (!e.IsSuccess || _autoLoginTried) return;
         if (string.IsNullOrEmpty(_autoUser) || string.IsNullOrEmpty(_autoPass)) return;
 
-        string current = url;
+        // The query (the start URL carries ?shell=1) is not part of the page path.
+        string current = url.Split('?')[0];
         if (!current.EndsWith("/login", StringComparison.OrdinalIgnoreCase)) return;
 
         // Set before the script runs, so a later login page load never fills the form again.
