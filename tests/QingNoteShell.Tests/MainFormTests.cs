@@ -113,10 +113,23 @@ public class MainFormTests : IDisposable
         web.CoreWebView2.PostWebMessage("{\"type\":\"qb-theme\",\"theme\":\"sepia\"}");
         Assert.Equal("light", File.ReadAllText(ThemeFile));
 
-        // No capture device here: the page is told that recording was denied.
+        // Recording: the chunks go to the page until the stop, then the length once. A second
+        // start while recording is ignored, so no chunk follows the done.
+        const string chunk = "window.__qbRecChunk&&window.__qbRecChunk('", done = "window.__qbRecDone&&window.__qbRecDone(";
         web.CoreWebView2.PostWebMessage("{\"type\":\"qb-rec-start\"}");
-        Assert.Contains(Output, l => l.StartsWith("REC_FAIL "));
-        Assert.Equal("window.__qbRecState&&window.__qbRecState('denied')", web.Scripts.Last());
+        Pump(() => web.Scripts.Any(s => s.StartsWith(chunk)));
+        web.CoreWebView2.PostWebMessage("{\"type\":\"qb-rec-start\"}");
+        Pump(() => web.Scripts.Count(s => s.StartsWith(chunk)) >= 3);
+        web.CoreWebView2.PostWebMessage("{\"type\":\"qb-rec-stop\"}");
+        Pump(() => web.Scripts.Any(s => s.StartsWith(done)));
+        DateTime settle = DateTime.UtcNow.AddMilliseconds(500);
+        Pump(() => DateTime.UtcNow > settle);
+        byte[][] pcm = web.Scripts.Where(s => s.StartsWith(chunk))
+            .Select(s => Convert.FromBase64String(s.Substring(chunk.Length, s.Length - chunk.Length - 2))).ToArray();
+        Assert.All(pcm, b => Assert.True(b.Length % 2 == 0 && b.All(x => x == 0)));
+        Assert.Equal(done + pcm.Sum(b => b.Length) / 32 + ")", web.Scripts.Single(s => s.StartsWith(done)));
+        Assert.StartsWith(done, web.Scripts.Last());
+        Assert.DoesNotContain(Output, l => l.StartsWith("REC_FAIL "));
 
         // No popup window ever opens, whatever the link.
         Assert.True(web.CoreWebView2.PostNewWindow("ftp://127.0.0.1/x").Handled);
