@@ -38,7 +38,6 @@ namespace NAudio.Wave
 
         public void StartRecording()
         {
-            _stop.Reset();
             var thread = new Thread(Record) { IsBackground = true };
             thread.Start();
         }
