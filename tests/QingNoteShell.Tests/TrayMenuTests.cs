@@ -48,7 +48,6 @@ public class TrayMenuTests : IDisposable
         Call("OpenDataDir");
 
         string url = "http://127.0.0.1:" + ShellRun.FreePort() + "/";
-        Set("_localUrl", url);
         Assert.True((bool)Call("OpenTarget", url, "网页端"));
         Assert.Equal(new[] { url }, WaitOpened(1));
 
