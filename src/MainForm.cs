@@ -343,7 +343,7 @@ internal sealed class MainForm : Form
         // probe runs.
         SetTheme("night");
         string readback = "missing";
-        try { if (System.IO.File.Exists(_themeFile)) readback = System.IO.File.ReadAllText(_themeFile).Trim(); }
+        try { if (File.Exists(_themeFile)) readback = File.ReadAllText(_themeFile).Trim(); }
         catch { readback = "ERR"; }
         QingNoteShell.Report("THEMEFILE got=" + readback + " now=" + _theme +
             " reload=" + TitleBarTheme.Load(_themeFile));
@@ -354,7 +354,7 @@ internal sealed class MainForm : Form
         int probeIdx = 0;
 
         string pending = null;
-        System.Windows.Forms.Timer probeTimer = new System.Windows.Forms.Timer();
+        Timer probeTimer = new Timer();
         probeTimer.Interval = 500;
         // Topmost and active, so the screen capture sees this window's caption.
         TitleBarTheme.PinTop(this, true);

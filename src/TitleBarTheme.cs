@@ -147,7 +147,7 @@ internal static class TitleBarTheme
             {
                 using (Graphics g = Graphics.FromImage(bmp)) { g.CopyFromScreen(b.X, b.Y, 0, 0, new Size(b.Width, b.Height)); }
                 Rectangle rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
-                System.Drawing.Imaging.BitmapData d = bmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                BitmapData d = bmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 // Stride can include row padding, so rows are indexed by Stride rather than
                 // Width*4.
                 byte[] px = new byte[d.Stride * d.Height];
