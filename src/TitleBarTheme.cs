@@ -153,7 +153,7 @@ internal static class TitleBarTheme
                 byte[] px = new byte[d.Stride * d.Height];
                 Marshal.Copy(d.Scan0, px, 0, px.Length);
                 bmp.UnlockBits(d);
-                int best = 0, bx = -1, rx = -1;
+                int best = 0, bestY = -1, bestX = -1;
                 int tr = c.R, tg = c.G, tb = c.B;
                 for (int y = 0; y < d.Height; y++)
                 {
@@ -166,15 +166,14 @@ internal static class TitleBarTheme
                         int i = row + x * 4;
                         // A pixel matches when every channel is within ±6 of the target.
                         bool ok = Math.Abs(px[i + 2] - tr) <= 6 && Math.Abs(px[i + 1] - tg) <= 6 && Math.Abs(px[i + 0] - tb) <= 6;
-                        // bx holds the row and rx the starting column of the best run so far.
-                        if (ok) { if (run == 0) start = x; run++; if (run > best) { best = run; bx = y; rx = start; } }
+                        if (ok) { if (run == 0) start = x; run++; if (run > best) { best = run; bestY = y; bestX = start; } }
                         else run = 0;
                     }
                 }
-                if (bx >= 0)
+                if (bestY >= 0)
                 {
-                    int i = bx * d.Stride + rx * 4;
-                    LastRunInfo = "at=" + rx + "," + bx + " got=#" + px[i + 2].ToString("x2") + px[i + 1].ToString("x2") + px[i + 0].ToString("x2");
+                    int i = bestY * d.Stride + bestX * 4;
+                    LastRunInfo = "at=" + bestX + "," + bestY + " got=#" + px[i + 2].ToString("x2") + px[i + 1].ToString("x2") + px[i + 0].ToString("x2");
                 }
                 return best;
             }

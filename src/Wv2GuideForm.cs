@@ -14,7 +14,7 @@ internal sealed class Wv2GuideForm : Form
     /// stay free of double quotes because OnInstall embeds it in a double-quoted argument.
     /// </summary>
     internal const string WingetCmd = "winget install --id Microsoft.EdgeWebView2Runtime -e --accept-source-agreements --accept-package-agreements";
-    private const string DownPage = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
+    private const string DownloadPage = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
 
     private readonly string _url;
     private readonly Label _tip;
@@ -224,12 +224,12 @@ internal sealed class Wv2GuideForm : Form
     {
         try
         {
-            Process.Start(new ProcessStartInfo(DownPage) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(DownloadPage) { UseShellExecute = true });
             Say("已用浏览器打开下载页：选「Evergreen Bootstrapper」下载安装即可。");
         }
         catch (Exception ex)
         {
-            Say("打不开浏览器：" + ex.Message + "\r\n网址：" + DownPage);
+            Say("打不开浏览器：" + ex.Message + "\r\n网址：" + DownloadPage);
         }
     }
 
