@@ -149,7 +149,7 @@ internal sealed class MainForm : Form
         catch (Exception ex)
         {
             QingNoteShell.Report("WINDOW_FAIL " + ex.Message);
-            // Self-test never blocks on a modal box — /selftest runs unattended.
+            // Self-test never blocks on a modal box — --self-test runs unattended.
             if (!QingNoteShell.IsSelfTest())
             {
                 MessageBox.Show(
