@@ -21,7 +21,7 @@ public class TrayMenuTests : IDisposable
     {
         string xdg = Path.Combine(_dir, "xdg-open");
         File.WriteAllText(xdg, "#!/bin/sh\necho \"$1\" >> \"" + Opened + "\"\n");
-        using (var chmod = System.Diagnostics.Process.Start("chmod", "+x \"" + xdg + "\"")) chmod.WaitForExit();
+        using (var chmod = Process.Start("chmod", "+x \"" + xdg + "\"")) chmod.WaitForExit();
         Environment.SetEnvironmentVariable("PATH", _dir + ":" + Path.Combine(ShellRun.Built, "windows") + ":" + _path);
     }
 
@@ -95,7 +95,7 @@ public class TrayMenuTests : IDisposable
         try
         {
             // Ticks in the modal loop of the start's guide (no WebView2), or else in Main's own.
-            var click = new System.Windows.Forms.Timer { Interval = 100 };
+            var click = new Timer { Interval = 100 };
             bool quit = false, ranOn = false;
             click.Tick += delegate
             {
